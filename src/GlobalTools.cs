@@ -389,7 +389,11 @@ namespace GarreLor
                 catch (Exception e)
                 {
                     data = string.Format("Writing to log exception: {0}", e.Message);
-                    writeevent(data, System.Diagnostics.EventLogEntryType.Error);
+                    try
+                    {
+                        writeevent(data, System.Diagnostics.EventLogEntryType.Error);
+                    }
+                    catch (Exception) { } // the event source can't be made without admin rights; log() must not throw
                 }
             }
 

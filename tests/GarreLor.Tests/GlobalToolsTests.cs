@@ -125,6 +125,22 @@ namespace GarreLor.Tests
             Assert.Equal(2, lines.Length);
             Assert.EndsWith(": first", lines[0]);
             Assert.EndsWith(": second", lines[1]);
+
+            // the log file can't be written and the event source can't be made (no admin rights): log() still returns
+            File.Delete(logFile);
+            Directory.CreateDirectory(logFile);
+            string closed = Path.Combine(fixture.Folder, "eventlog");
+            File.WriteAllText(closed, "");
+            Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(closed, "store"));
+            try
+            {
+                Assert.Null(Record.Exception(() => tools.log("third")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+                Directory.Delete(logFile);
+            }
         }
 
         [Fact]
