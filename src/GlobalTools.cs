@@ -228,7 +228,7 @@ namespace GarreLor
                         "\t<AuthString>{3}</AuthString>{0}" +
                         "\t<LastUpdateCheck>{4:yyyy-MM-dd}</LastUpdateCheck>{0}" + 
                         "</App>{0}</GarreLor>{0}", Environment.NewLine, boolToStr(settingLogActive),
-                        settingUserId, settingUserAuth, settingLastUpdateCheck);
+                        SecurityElement.Escape(settingUserId), SecurityElement.Escape(settingUserAuth), settingLastUpdateCheck);
 
                     string fName = string.Format("{0}GarreLor.xml", envApplicationData);
 
