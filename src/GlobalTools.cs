@@ -154,9 +154,16 @@ namespace GarreLor
                         if (diff.TotalDays > 7)
                         {
                             // Check for updates if the last check is older than 7 days
+                            try
+                            {
                                 newVersionAvailable = dravitix.AreSoftwareUpdatesAvailable("agent", IAPPVERSION);
                                 settingLastUpdateCheck = DateTime.Today;
                                 writeXMLSettingsFile();
+                            }
+                            catch (Exception e)
+                            {
+                                log("Update check exception: " + e.Message);
+                            }
                         }
                         
                         return true;

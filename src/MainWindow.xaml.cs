@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Diagnostics;
 using GarreLor.DravitixApi;
@@ -80,7 +81,16 @@ namespace GarreLor
 
         private void mnSoftwareUpdate_Click(object sender, RoutedEventArgs e)
         {
-            bool result = tools.dravitix.AreSoftwareUpdatesAvailable("agent", GlobalTools.IAPPVERSION);
+            bool result;
+            try
+            {
+                result = tools.dravitix.AreSoftwareUpdatesAvailable("agent", GlobalTools.IAPPVERSION);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "mnSoftwareUpdate_Click Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             if (!result)
             {
