@@ -160,7 +160,7 @@ namespace GarreLor
 
         private ContainerClients getClient(Int64 clientCode)
         {
-            return ClientData.First(obj => obj.Client.Autocode == clientCode);
+            return ClientData.FirstOrDefault(obj => obj.Client.Autocode == clientCode);
         }
 
         private void btnSelectContact_Click(object sender, RoutedEventArgs e)
@@ -238,6 +238,7 @@ namespace GarreLor
                 else
                 {
                     MessageBox.Show(string.Format("Fax could not be sent. {0}", response.ResponseString), "An Error Occurred", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
 
                 this.DialogResult = true;
