@@ -42,7 +42,7 @@ namespace GarreLor
             // API client
             public DravitixApi.DravitixApiClient dravitix = new DravitixApi.DravitixApiClient("DravitixApi.soapEndPoint");
 
-            public DravitixApi.DravitixUser IU {get; set;}
+            public DravitixApi.DravitixUser DravitixUser {get; set;}
 
             public long? apiHandle = null;
 
@@ -262,7 +262,7 @@ namespace GarreLor
 
             public void RefreshDravitixUser()
             {
-                IU = dravitix.GetDravitixUser(apiHandle.Value);
+                DravitixUser = dravitix.GetDravitixUser(apiHandle.Value);
             }
 
             public string GetAuthString(string password)

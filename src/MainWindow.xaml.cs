@@ -47,15 +47,15 @@ namespace GarreLor
         {
             lblVersion.Content = GlobalTools.APPVERSION;
 
-            if (tools.IU == null)
+            if (tools.DravitixUser == null)
             {
                 lblCompany.Content = "";
                 lblUserId.Content = "Not Authenticated";
             }
             else
             {
-                lblCompany.Content = tools.IU.Company;
-                lblUserId.Content = tools.IU.Id;
+                lblCompany.Content = tools.DravitixUser.Company;
+                lblUserId.Content = tools.DravitixUser.Id;
             }
         }
 

@@ -148,11 +148,11 @@ namespace GarreLor.Tests
         {
             GlobalTools tools = logOn("alice", "fax2024");
             Assert.True(tools.apiHandle.HasValue);
-            Assert.Equal("Alpha Traders Ltd", tools.IU.Company);
+            Assert.Equal("Alpha Traders Ltd", tools.DravitixUser.Company);
 
             GlobalTools wrong = logOn("alice", "wrong");
             Assert.False(wrong.apiHandle.HasValue);
-            Assert.Null(wrong.IU);
+            Assert.Null(wrong.DravitixUser);
         }
 
         [Fact]
