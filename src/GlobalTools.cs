@@ -286,8 +286,8 @@ namespace GarreLor
                 string HexAlphabet = "0123456789ABCDEF";
                 foreach (byte B in Bytes)
                 {
-                    Result.Append(HexAlphabet[(int)(B >> 4)]);
-                    Result.Append(HexAlphabet[(int)(B & 0xF)]);
+                    Result.Append(HexAlphabet[B >> 4]);
+                    Result.Append(HexAlphabet[B & 0xF]);
                 }
 
                 return Result.ToString();

@@ -230,7 +230,7 @@ namespace GarreLor
                 }
                 #endregion
 
-                dravitix_webservice_response response = tools.dravitix.SubmitFaxJob(tools.apiHandle.Value, recipients.ToArray<recipientDetails>(), faxes.ToArray<byte[]>(), (Int16)faxes.Count, DateTime.Now);
+                dravitix_webservice_response response = tools.dravitix.SubmitFaxJob(tools.apiHandle.Value, recipients.ToArray(), faxes.ToArray(), (Int16)faxes.Count, DateTime.Now);
                 if (response.ResponseValue == 0)
                 {
                     MessageBox.Show(string.Format("Job #{0} Submitted", response.Parameter1), "Success", MessageBoxButton.OK, MessageBoxImage.Information);
