@@ -388,10 +388,10 @@ namespace GarreLor
 
                 try
                 {
-                    StreamWriter sr = new StreamWriter(fName, true);
+                    StreamWriter sw = new StreamWriter(fName, true);
                     data = data.Replace("<nl>", Environment.NewLine);
-                    sr.WriteLine(data);
-                    sr.Close();
+                    sw.WriteLine(data);
+                    sw.Close();
                 }
                 catch (Exception e)
                 {
